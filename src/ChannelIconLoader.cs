@@ -1,0 +1,11 @@
+using System;
+namespace NUtility
+{
+    /// <summary>
+    /// Returns a platform-specific image object for a channel icon file.
+    /// </summary>
+    public interface ChannelIconLoader
+    {
+        Object Load(String filename);
+    }
+}
