@@ -5,6 +5,7 @@ namespace NUtility
     /// </summary>
     public enum DayMask : int
     {
+        NONE = 0,
         ANY = 255,
         SUNDAY = 1,
         MONDAY = 2,

@@ -1028,10 +1028,10 @@ namespace NUtility
         // and the rule itself be deleted below.
         RecentlyDeleted.RemovePendingForRecurring(this.OID);
         //Remove any recently deleted
-        ScheduledRecording[] schedules = ScheduledRecording.LoadAll();
+        List<ScheduledRecording> schedules = ScheduledRecording.LoadAll();
         foreach (ScheduledRecording schedule in schedules)
         {
-          if (schedule.Status == ScheduledRecording.SkedStatus.ToBeRecorded &&
+          if (schedule.Status == RecordingStatus.STATUS_PENDING &&
             schedule.RecurrenceOID == this.oid &&
             schedule.CachedEventDetails != null && schedule.CachedEventDetails != "")
           {
