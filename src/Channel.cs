@@ -366,10 +366,9 @@ namespace NUtility
                     insertCommand.Parameters[0].DbType = DbType.Int32;
                     insertCommand.Parameters[1].Value = oid;
                     insertCommand.Parameters[1].DbType = DbType.Int32;
-                    // The new member is placed after the channel's current groups count; this
-                    // reads the field directly, so the channel's groups must already be loaded or
-                    // this throws and is only logged.
-                    insertCommand.Parameters[2].Value = channel.groups.Count + 1;
+                    // The new member is placed after the channel's current groups count; the
+                    // Groups property loads them first if needed.
+                    insertCommand.Parameters[2].Value = channel.Groups.Count + 1;
                     insertCommand.Parameters[2].DbType = DbType.Int32;
                     insertCommand.ExecuteNonQuery();
                 }

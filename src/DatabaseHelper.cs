@@ -56,9 +56,7 @@ namespace NUtility
           return connections.Dequeue();
         }
 
-        // The filename is fixed here and may not match GetDatabaseFilename used in the
-        // constructor.
-        string db = SettingsHelper.GetInstance().GetUserDataDirectory() + "ixdelia.db3";
+        string db = SettingsHelper.GetInstance().GetUserDataDirectory() + SettingsHelper.GetInstance().GetDatabaseFilename();
         connection = new SqliteConnection("Filename=" + db);
         connection.Open();
       }

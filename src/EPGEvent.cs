@@ -975,8 +975,7 @@ namespace NUtility
           title = "%" + title + "%";
 
         DbCommand cmd = cn.CreateCommand();
-        // Parameters are positional '?' markers, so their order must stay title then time.
-        string sEvent = "select * from EPG_EVENT where title like ? and end_time>? order by start_time";
+        string sEvent = "select * from EPG_EVENT where title like @title and end_time>@time order by start_time";
         cmd.CommandText = sEvent;
         cmd.Parameters.Add(db.GetDatabaseParameter("@title", DbType.String));
         cmd.Parameters.Add(db.GetDatabaseParameter("@time", DbType.DateTime));

@@ -579,8 +579,7 @@ namespace NUtility
         return (DayMask)mask;
       }
       // Rebuilds the document rather than editing Days in place, because the Days element may not
-      // exist yet. Unlike RebuildXml, this copy omits OnlyNewEpisodes and Muted, so setting
-      // DayMask drops both; it also writes AdvancedRules and RecordingDirectoryID before Days.
+      // exist yet. Unlike RebuildXml, it writes AdvancedRules and RecordingDirectoryID before Days.
       set
       {
         DayMask dayMask = value;
@@ -624,11 +623,15 @@ namespace NUtility
             days = days.Substring(0, days.Length - 1);
           xml += "  <Days>" + days + "</Days>\r\n";
         }
+        if (this.MatchRulesDoc.SelectSingleNode("/Rules/OnlyNewEpisodes") != null)
+          xml += "  <OnlyNewEpisodes>" + this.MatchRulesDoc.SelectSingleNode("/Rules/OnlyNewEpisodes").InnerText + "</OnlyNewEpisodes>\r\n";
         if (this.MatchRulesDoc.SelectSingleNode("/Rules/TimeslotStart") != null)
         {
           xml += "  <TimeslotStart>" + this.MatchRulesDoc.SelectSingleNode("/Rules/TimeslotStart").InnerText + "</TimeslotStart>\r\n";
           xml += "  <TimeslotEnd>" + this.MatchRulesDoc.SelectSingleNode("/Rules/TimeslotEnd").InnerText + "</TimeslotEnd>\r\n";
         }
+        if (this.MatchRulesDoc.SelectSingleNode("/Rules/Muted") != null)
+          xml += "  <Muted>" + this.MatchRulesDoc.SelectSingleNode("/Rules/Muted").InnerText + "</Muted>\r\n";
         xml += "</Rules>\r\n";
         this.matchRules = xml;
         this.doc = new XmlDocument();

@@ -190,7 +190,7 @@ namespace NUtility
 
             try
             {
-                string sql = "delete from SCHEDULED_RECORDING where start_time<?";
+                string sql = "delete from SCHEDULED_RECORDING where start_time<@start_time";
                 DbCommand command = helper.CreateCommand(connection, sql);
 
                 command.Parameters.Add(helper.GetDatabaseParameter("@start_time", DbType.DateTime));

@@ -462,6 +462,7 @@ namespace NUtility
 
             string value = defaultValue;
 
+            usedSettings.Add(xpath);
             XmlNode node = doc.SelectSingleNode(xpath);
             if (node != null)
                 value = node.InnerText;
