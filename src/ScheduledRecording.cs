@@ -813,9 +813,8 @@ namespace NUtility
 
                 if (saveOK == false)
                 {
-                    helper.FreeConnection(connection);
-                    transaction.Rollback();
-
+                    // The failed save has closed the connection, which rolls the transaction
+                    // back; a closed connection is not returned to the pool.
                     Logger.Debug("Rolling back transaction...");
                     return;
                 }
