@@ -118,11 +118,10 @@ namespace NUtility
                     // "/home/u/" gives "/home/u/.NPVR-data/".
                     userDataDirectory = homeDir + ".NPVR-data";
                 }
-
-                if (!userDataDirectory.EndsWith("" + Path.DirectorySeparatorChar))
-                    userDataDirectory = userDataDirectory + Path.DirectorySeparatorChar;
-
             }
+
+            if (!userDataDirectory.EndsWith("" + Path.DirectorySeparatorChar))
+                userDataDirectory = userDataDirectory + Path.DirectorySeparatorChar;
 
             // Folder creation failures are only logged at debug level, so later file access may
             // still fail.
