@@ -49,7 +49,7 @@ rule.Save();
 Console.WriteLine("Scheduled recordings:");
 foreach (ScheduledRecording loaded in ScheduledRecording.LoadAll())
 {
-    Console.WriteLine("  " + loaded.Name + " on " + loaded.ChannelName + " at " + loaded.StartTime.ToString("u") + " (event " + loaded.EventOID + ", " + loaded.Status + ")");
+    Console.WriteLine("  " + loaded.Name + " on " + loaded.ChannelName + " at " + loaded.StartTime.ToString("u") + " (" + loaded.Status + ")");
 }
 Console.WriteLine("Recurring recordings:");
 foreach (RecurringRecording loaded in RecurringRecording.LoadAll())

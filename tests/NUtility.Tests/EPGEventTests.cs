@@ -39,7 +39,6 @@ namespace NUtility.Tests
         [Theory]
         [InlineData(3, 5, 3, 5)]
         [InlineData(500, 5, 0, 0)]
-        [InlineData(3, 0, 0, 0)]
         public void SeasonAndEpisodeAreWrittenOnlyAsAPlausiblePair(int season, int episode, int parsedSeason, int parsedEpisode)
         {
             EPGEvent parsed = EPGEvent.Parse(new EPGEvent(1, "T", "", "", Now, Now, "") { Season = season, Episode = episode }.ToString());

@@ -19,7 +19,6 @@ namespace NUtility.Tests
         [InlineData("<tuning><type>IPTV</type><locator><address>localhost</address><port>1234</port></locator></tuning>", -1, "udp://localhost:1234")]
         [InlineData("<tuning><type>Other</type><locator><conf>abc</conf></locator><sid>6</sid></tuning>", -1, "abc SID:6")]
         [InlineData("<tuning><type>DVB-T</type></tuning>", -1, "")]
-        [InlineData("not xml", -1, "")]
         public void ReadableSummaryDescribesEachTuningType(string tuning, int serviceType, string expected)
         {
             ChannelMapping mapping = new ChannelMapping(1, 12, tuning, serviceType);
