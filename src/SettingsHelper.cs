@@ -623,8 +623,8 @@ namespace NUtility
 
         /// <summary>
         /// Builds a trimmed copy of the config by copying, for each used setting, the first
-        /// matching open or close tag line in the data-folder config.xml; settings are sorted so
-        /// each section is opened once.
+        /// matching open or close tag line in the data-folder Config-master-dont-edit.xml;
+        /// settings are sorted so each section is opened once.
         /// </summary>
         public String LogUsedSettings()
         {
@@ -632,7 +632,7 @@ namespace NUtility
             {
                 Logger.Debug("Used Settings:");
                 usedSettings.Sort();
-                String[] lines = File.ReadAllLines(GetDataDirectory() + "config.xml");
+                String[] lines = File.ReadAllLines(GetDataDirectory() + "Config-master-dont-edit.xml");
                 String outFilename = GetDataDirectory() + "Config-master-dont-edit-trimmed.xml";
                 StreamWriter file = File.CreateText(outFilename);
                 file.WriteLine("<Settings>");

@@ -100,22 +100,12 @@ namespace NUtility.Tests
             settings.Reload();
             settings.GetSetting("/Settings/Recording/WhatsNewDays", 7);
             settings.GetSetting("/Settings/General/LogLevel", "DEBUG");
-            // The method trims the config.xml found in the data folder.
-            string source = settings.GetDataDirectory() + "config.xml";
-            File.Copy(settings.GetUserDataDirectory() + "config.xml", source, true);
-            try
-            {
-                string trimmed = settings.LogUsedSettings();
-                Assert.Equal(settings.GetDataDirectory() + "Config-master-dont-edit-trimmed.xml", trimmed);
-                XmlDocument doc = new XmlDocument();
-                doc.Load(trimmed);
-                Assert.Equal("7", doc.SelectSingleNode("/Settings/Recording/WhatsNewDays").InnerText);
-                Assert.Equal("DEBUG", doc.SelectSingleNode("/Settings/General/LogLevel").InnerText);
-            }
-            finally
-            {
-                File.Delete(source);
-            }
+            string trimmed = settings.LogUsedSettings();
+            Assert.Equal(settings.GetDataDirectory() + "Config-master-dont-edit-trimmed.xml", trimmed);
+            XmlDocument doc = new XmlDocument();
+            doc.Load(trimmed);
+            Assert.Equal("7", doc.SelectSingleNode("/Settings/Recording/WhatsNewDays").InnerText);
+            Assert.Equal("DEBUG", doc.SelectSingleNode("/Settings/General/LogLevel").InnerText);
         }
 
         [Fact]
