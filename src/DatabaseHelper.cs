@@ -92,7 +92,8 @@ namespace NUtility
       };
     }
 
-    // return the last autonumber for a newly iserted row
+    // return the last autonumber for a newly iserted row; a failure is logged and thrown on to
+    // the caller, so no caller goes on without the new row's id
     public object GetNewIdentity(DbConnection connection)
     {
       try
@@ -101,10 +102,11 @@ namespace NUtility
         object id = cmd.ExecuteScalar();
         return id;
       }
-      catch (Exception)
+      catch (Exception e)
       {
+        Logger.Error("Unexpected error getting the new identity: " + e.Message);
+        throw;
       }
-      return null;
     }
 
     /// <summary>

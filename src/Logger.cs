@@ -323,7 +323,10 @@ namespace NUtility
 			try
 			{
 				Info("Flushing logs");
-				writer.Flush();
+				lock (locker)
+				{
+					writer.Flush();
+				}
 			}
 			catch (Exception)
 			{

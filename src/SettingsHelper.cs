@@ -45,9 +45,8 @@ namespace NUtility
         /// </summary>
         private SettingsHelper()
         {
-            // This line dereferences the entry assembly before the null check below, so a missing
-            // entry assembly throws here.
-            installDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            // A host without a managed entry assembly falls back to the folder the program runs from.
+            installDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly()?.Location ?? AppContext.BaseDirectory);
             if (!installDirectory.EndsWith("" + Path.DirectorySeparatorChar))
                 installDirectory = installDirectory + Path.DirectorySeparatorChar;
 
@@ -342,10 +341,9 @@ namespace NUtility
                 }
                 catch (Exception)
                 {
-                    // An unparseable config is kept as config-broken.xml and replaced by the
-                    // master; the Move throws if a broken copy already exists, which sends control
-                    // to the outer handler.
-                    File.Move(filename, filename.Replace(".xml", "-broken.xml"));
+                    // An unparseable config is kept as config-broken.xml, replacing any earlier
+                    // broken copy, and replaced by the master.
+                    File.Move(filename, filename.Replace(".xml", "-broken.xml"), true);
                     File.Copy(GetDataDirectory() + "Config-master-dont-edit.xml", filename);
                     doc.Load(filename);
                 }
@@ -493,9 +491,8 @@ namespace NUtility
 
             try
             {
-                // The stored value is parsed invariantly, but the default is formatted with the
-                // current culture, which can make the default itself fail to parse.
-                value = float.Parse(this.GetSetting(xpath, defaultValue.ToString()), NumberFormatInfo.InvariantInfo);
+                // The stored value and the default are both read and written invariantly.
+                value = float.Parse(this.GetSetting(xpath, defaultValue.ToString(NumberFormatInfo.InvariantInfo)), NumberFormatInfo.InvariantInfo);
             }
             catch (Exception e)
             {
@@ -540,7 +537,7 @@ namespace NUtility
 
         /// <summary>
         /// Writes to config.xml.new, keeps the previous file as config.xml.old, then moves the new
-        /// file into place; errors are swallowed, so a failed save leaves the file as it was.
+        /// file into place; errors are logged, and a failed save leaves the file as it was.
         /// </summary>
         public void Save()
         {
@@ -562,9 +559,9 @@ namespace NUtility
                     File.Move(filename, filename + ".old");
                     File.Move(filename + ".new", filename);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-
+                    Logger.Error("Unexpected error saving settings: " + e.ToString());
                 }
             }
         }
@@ -714,12 +711,13 @@ namespace NUtility
 
         /// <summary>
         /// Takes the text inside the parentheses of the culture's English name, e.g. "English
-        /// (United States)" gives "United States"; a name without parentheses makes Substring
-        /// throw.
+        /// (United States)" gives "United States"; a name without parentheses gives "".
         /// </summary>
         public string GetCountryName()
         {
             String name = CultureInfo.CurrentCulture.EnglishName;
+            if (name.IndexOf('(') == -1)
+                return "";
             return name.Substring(name.IndexOf('(') + 1, name.LastIndexOf(')') - name.IndexOf('(') - 1);
         }
     }

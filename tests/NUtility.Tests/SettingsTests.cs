@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -77,6 +78,20 @@ namespace NUtility.Tests
             // A missing node caches the default it was first read with.
             Assert.Equal("first", settings.GetSetting("/Settings/Test/Missing", "first"));
             Assert.Equal("first", settings.GetSetting("/Settings/Test/Missing", "second"));
+
+            // A missing float keeps its default where the decimal separator is a comma.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                Assert.Equal(2.5f, settings.GetSetting("/Settings/Test/CommaFloat", 2.5f));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Theory]
@@ -86,10 +101,13 @@ namespace NUtility.Tests
         {
             string config = settings.GetUserDataDirectory() + "config.xml";
             File.Delete(settings.GetUserDataDirectory() + "config-broken.xml");
-            File.WriteAllText(config, content);
-            settings.Reload();
-
-            Assert.Equal(File.ReadAllText(settings.GetDataDirectory() + "Config-master-dont-edit.xml"), File.ReadAllText(config));
+            // The second time, a broken copy from the first is already there.
+            for (int i = 0; i < 2; i++)
+            {
+                File.WriteAllText(config, content);
+                settings.Reload();
+                Assert.Equal(File.ReadAllText(settings.GetDataDirectory() + "Config-master-dont-edit.xml"), File.ReadAllText(config));
+            }
             Assert.True(File.Exists(settings.GetUserDataDirectory() + left));
             Assert.Equal("DEBUG", settings.GetSetting("/Settings/General/LogLevel", "none"));
         }
