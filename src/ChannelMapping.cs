@@ -312,15 +312,24 @@ namespace NUtility
       if (this.tuning == null)
         return;
       System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
-      xmlDocument.LoadXml(this.tuning);
-      if (xmlDocument.SelectSingleNode("/tuning/service_id") != null)
-        this.sid = this.ParseInt(xmlDocument.SelectSingleNode("/tuning/service_id").InnerText);
-      else if (xmlDocument.SelectSingleNode("/tuning/sid") != null)
-        this.sid = this.ParseInt(xmlDocument.SelectSingleNode("/tuning/sid").InnerText);
-      if (xmlDocument.SelectSingleNode("/tuning/onid") != null)
-        this.onid = this.ParseInt(xmlDocument.SelectSingleNode("/tuning/onid").InnerText);
-      if (xmlDocument.SelectSingleNode("/tuning/tsid") != null)
-        this.tsid = this.ParseInt(xmlDocument.SelectSingleNode("/tuning/tsid").InnerText);
+      try
+      {
+        xmlDocument.LoadXml(this.tuning);
+        if (xmlDocument.SelectSingleNode("/tuning/service_id") != null)
+          this.sid = this.ParseInt(xmlDocument.SelectSingleNode("/tuning/service_id").InnerText);
+        else if (xmlDocument.SelectSingleNode("/tuning/sid") != null)
+          this.sid = this.ParseInt(xmlDocument.SelectSingleNode("/tuning/sid").InnerText);
+        if (xmlDocument.SelectSingleNode("/tuning/onid") != null)
+          this.onid = this.ParseInt(xmlDocument.SelectSingleNode("/tuning/onid").InnerText);
+        if (xmlDocument.SelectSingleNode("/tuning/tsid") != null)
+          this.tsid = this.ParseInt(xmlDocument.SelectSingleNode("/tuning/tsid").InnerText);
+      }
+      catch
+      {
+        // Tuning XML that does not parse leaves the IDs unread, so every getter fails the same way.
+        this.onid = this.tsid = this.sid = -1;
+        throw;
+      }
       if (xmlDocument.SelectSingleNode("/tuning/locator") != null)
         this.locator = xmlDocument.SelectSingleNode("/tuning/locator").InnerXml;
       if (xmlDocument.SelectSingleNode("/tuning/encrypted") != null)

@@ -411,7 +411,7 @@ namespace NUtility
       ss += "  <SubTitle>" + SecurityElement.Escape(subtitle) + "</SubTitle>\r\n";
       // The control character U+0019 in the description is written out as an apostrophe; Parse
       // applies the same replacement to the whole input.
-      ss += "  <Description>" + SecurityElement.Escape(description).Replace('\u0019', '\'') + "</Description>\r\n";
+      ss += "  <Description>" + SecurityElement.Escape(description)?.Replace('\u0019', '\'') + "</Description>\r\n";
       ss += "  <ChannelOID>" + channelOID.ToString() + "</ChannelOID>\r\n";
       // "O" is the round-trip format, so Parse can read the value back with DateTime.Parse
       // together with its kind and offset.
@@ -437,18 +437,16 @@ namespace NUtility
         ss += "  <Season>" + season.ToString() + "</Season>\r\n";
         ss += "  <Episode>" + episode.ToString() + "</Episode>\r\n";
       }
-      // Rating, StarRating, Audio, Aspect and Quality are written without passing through
-      // SecurityElement.Escape, unlike the text fields.
       if (rating != null && rating != "")
-        ss += "  <Rating>" + rating + "</Rating>\r\n";
+        ss += "  <Rating>" + SecurityElement.Escape(rating) + "</Rating>\r\n";
       if (starRating != null && starRating != "")
-        ss += "  <StarRating>" + starRating + "</StarRating>\r\n";
+        ss += "  <StarRating>" + SecurityElement.Escape(starRating) + "</StarRating>\r\n";
       if (audio != "")
-        ss += "  <Audio>" + audio + "</Audio>\r\n";
+        ss += "  <Audio>" + SecurityElement.Escape(audio) + "</Audio>\r\n";
       if (aspect != "")
-        ss += "  <Aspect>" + aspect + "</Aspect>\r\n";
+        ss += "  <Aspect>" + SecurityElement.Escape(aspect) + "</Aspect>\r\n";
       if (quality != "")
-        ss += "  <Quality>" + quality + "</Quality>\r\n";
+        ss += "  <Quality>" + SecurityElement.Escape(quality) + "</Quality>\r\n";
       // Zero is taken to mean no DVB service event id, which matches the field's default.
       if (dvbServiceEventID != 0)
         ss += "  <DVBServiceEventID>" + dvbServiceEventID.ToString() + "</DVBServiceEventID>\r\n";
@@ -802,6 +800,7 @@ namespace NUtility
       catch (Exception ex)
       {
         Logger.Error("Unexpected error in EPGEvent.GetListingsFromReader(): " + ex.ToString());
+        reader.Close();
       }
       return epgEvents;
     }
@@ -892,11 +891,11 @@ namespace NUtility
         foreach (EPGEvent ev in GetListingsFromReader(cmd.ExecuteReader()))
         {
           int oid = ev.channelOID;
+          // An event whose channel_oid is not among the loaded channels is skipped.
+          if (!oidToChannel.ContainsKey(oid))
+            continue;
           if (currentChannel == null || currentChannel.OID != oid)
           {
-            // An event whose channel_oid is not among the loaded channels throws
-            // KeyNotFoundException here. The catch then logs it, and the lists filled so far are
-            // returned.
             currentChannel = oidToChannel[oid];
           }
           resultSet[currentChannel].Add(ev);
@@ -926,7 +925,7 @@ namespace NUtility
       DbConnection cn = db.GetConnection();
       try
       {
-        DbCommand cmd = cn.CreateCommand();
+        using DbCommand cmd = cn.CreateCommand();
         // The window is exclusive at both ends and tests start_time only. An event starting
         // exactly at windowStartTime is not matched.
         string sEvent = "select * from EPG_EVENT where channel_oid=" + channelOID.ToString() + " and title=@title and start_time>@window_start_time and start_time<@window_end_time";
@@ -940,7 +939,7 @@ namespace NUtility
         ((IDataParameter)cmd.Parameters[1]).DbType = DbType.DateTime;
         ((IDataParameter)cmd.Parameters[2]).Value = windowEndTime;
         ((IDataParameter)cmd.Parameters[2]).DbType = DbType.DateTime;
-        DbDataReader reader = cmd.ExecuteReader();
+        using DbDataReader reader = cmd.ExecuteReader();
         // Only the first matching row is used; any further rows are ignored.
         if (reader.Read())
         {
@@ -1048,7 +1047,8 @@ namespace NUtility
     }
 
     /// <summary>
-    /// Load the first event with a matching title that ended no more than ten days ago.
+    /// Load the first event with a matching title that ended no more than ten days ago, or at any
+    /// time when includeOld is true.
     /// This method is useful for finding the channel string to enter for a particular show.
     /// </summary>
     /// <param name="title">The title to find</param>
@@ -1060,7 +1060,7 @@ namespace NUtility
       DbConnection cn = db.GetConnection();
       try
       {
-        DbCommand cmd = cn.CreateCommand();
+        using DbCommand cmd = cn.CreateCommand();
         string sEvent = "select * from EPG_EVENT where title=@title and end_time>@time order by start_time";
         cmd.CommandText = sEvent;
         cmd.Parameters.Add(db.GetDatabaseParameter("@title", DbType.String));
@@ -1074,14 +1074,14 @@ namespace NUtility
                               DateTime.Now.Second);
 
         // Moving the cutoff ten days back lets recently finished showings count as well as
-        // upcoming ones.
-        now = now.AddDays(-10.0);
+        // upcoming ones; includeOld lets every older showing count too.
+        now = includeOld ? DateTime.MinValue : now.AddDays(-10.0);
 
         ((IDataParameter)cmd.Parameters[0]).Value = title;
         ((IDataParameter)cmd.Parameters[0]).DbType = DbType.String;
         ((IDataParameter)cmd.Parameters[1]).Value = now.ToUniversalTime();
         ((IDataParameter)cmd.Parameters[1]).DbType = DbType.DateTime;
-        DbDataReader reader = cmd.ExecuteReader();
+        using DbDataReader reader = cmd.ExecuteReader();
         // Because of the ordering by start_time, the first row is the earliest matching event.
         if (reader.Read())
         {
@@ -1111,14 +1111,14 @@ namespace NUtility
       DbConnection cn = db.GetConnection();
       try
       {
-        DbCommand cmd = cn.CreateCommand();
+        using DbCommand cmd = cn.CreateCommand();
         // If several rows share the unique id, only the first row the query returns is used.
         string sEvent = "select * from EPG_EVENT where unique_id=@unique_id";
         cmd.CommandText = sEvent;
         cmd.Parameters.Add(db.GetDatabaseParameter("@unique_id", DbType.String));
         ((IDataParameter)cmd.Parameters[0]).Value = id;
         ((IDataParameter)cmd.Parameters[0]).DbType = DbType.String;
-        DbDataReader reader = cmd.ExecuteReader();
+        using DbDataReader reader = cmd.ExecuteReader();
         if (reader.Read())
         {
           epgEvent = FromDbReaderRow(reader);  
@@ -1148,10 +1148,10 @@ namespace NUtility
       DbConnection cn = db.GetConnection();
       try
       {
-        DbCommand cmd = cn.CreateCommand();
+        using DbCommand cmd = cn.CreateCommand();
         string sEvent = "select * from EPG_EVENT where oid=" + oid.ToString();
         cmd.CommandText = sEvent;
-        DbDataReader reader = cmd.ExecuteReader();
+        using DbDataReader reader = cmd.ExecuteReader();
         if (reader.Read())
         {
           epgEvent = FromDbReaderRow(reader);  
@@ -1179,9 +1179,10 @@ namespace NUtility
       try
       {
         string sEvent = "select * from EPG_GENRE";
-        // The reader is closed after the loop only on success. The connection is returned in
-        // either case.
-        DbDataReader reader = db.CreateCommand(cn, sEvent).ExecuteReader();
+        // The command and reader are released on success and on failure, and the connection is
+        // returned in either case.
+        using DbCommand cmd = db.CreateCommand(cn, sEvent);
+        using DbDataReader reader = cmd.ExecuteReader();
         while (reader.Read())
         {
           genres.Add(reader.GetString(reader.GetOrdinal("name")));

@@ -34,6 +34,8 @@ namespace NUtility.Tests
             Assert.Equal(2019, parsed.Season);
             show.Description = "It\u0019s on";
             Assert.Equal("It's on", EPGEvent.Parse(show.ToString()).Description);
+            show.Description = null;
+            Assert.Equal("", EPGEvent.Parse(show.ToString()).Description);
         }
 
         [Theory]
