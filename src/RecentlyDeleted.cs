@@ -42,9 +42,9 @@ namespace NUtility
 			DbConnection conn = databaseHelper.GetConnection();
 			try
 			{
-				DbCommand dbUpd = conn.CreateCommand();
+				using DbCommand dbUpd = conn.CreateCommand();
 				dbUpd.CommandText = "select * from RECENTLY_DELETED";					
-				DbDataReader reader = dbUpd.ExecuteReader();
+				using DbDataReader reader = dbUpd.ExecuteReader();
 				// Looking up create_date fails if that column is missing, even though its value is
 				// never read.
 				int uniqueIDOrdinal = reader.GetOrdinal("unique_identifier");

@@ -29,8 +29,7 @@ namespace NUtility
     string matchRules;
     /// <summary>
     /// startTime and endTime cache the parsed XML values; the StartTime and EndTime setters write
-    /// only the XML, so once a getter has cached a value, later sets are not reflected by the
-    /// getters on the same instance.
+    /// the XML and clear the cache, so the getters read the new value.
     /// </summary>
     DateTime startTime = DateTime.MinValue;
     DateTime endTime = DateTime.MinValue;
@@ -973,6 +972,7 @@ namespace NUtility
           // The "o" round-trip format keeps Kind and offset so the getters' RoundtripKind parse
           // reads it back.
           this.MatchRulesDoc.SelectSingleNode("/Rules/StartTime").InnerText = value.ToString("o");
+          startTime = DateTime.MinValue;
           StringWriter sw = new StringWriter();
           XmlTextWriter wr = new XmlTextWriter(sw);
           this.doc.WriteTo(wr);
@@ -1007,6 +1007,7 @@ namespace NUtility
         if (this.MatchRulesDoc.SelectSingleNode("/Rules/EndTime") != null)
         {
           this.MatchRulesDoc.SelectSingleNode("/Rules/EndTime").InnerText = value.ToString("o");
+          endTime = DateTime.MinValue;
           StringWriter sw = new StringWriter();
           XmlTextWriter wr = new XmlTextWriter(sw);
           this.doc.WriteTo(wr);
@@ -1060,7 +1061,7 @@ namespace NUtility
       try
       {
         //here we should delete any future schedules which came from this recurring recording.
-        DbCommand cmd2 = dbHelper.CreateCommand(conn, "DELETE from SCHEDULED_RECORDING where (recurrence_oid = " + oid.ToString() + " or (recurrence_oid = 0 & quality = " + oid.ToString() + ")) and start_time > @start_time");
+        DbCommand cmd2 = dbHelper.CreateCommand(conn, "DELETE from SCHEDULED_RECORDING where (recurrence_oid = " + oid.ToString() + " or (recurrence_oid = 0 and quality = " + oid.ToString() + ")) and start_time > @start_time");
         cmd2.Parameters.Add(dbHelper.GetDatabaseParameter("@start_time", System.Data.DbType.DateTime));
         cmd2.Parameters[0].Value = DateTime.Now.ToUniversalTime();
         cmd2.Parameters[0].DbType = System.Data.DbType.DateTime;
@@ -1136,8 +1137,9 @@ namespace NUtility
         }
         conn.Close();
       }
-      catch (Exception)
+      catch (Exception ex)
       {
+        Logger.Error("Unexpected error saving RecurringRecording: " + ex.ToString());
         conn.Close();
       }
     }

@@ -351,7 +351,7 @@ namespace NUtility
                 }
                 
                 DbCommand command = helper.CreateCommand(connection, sql);
-                DbDataReader reader = command.ExecuteReader();
+                using DbDataReader reader = command.ExecuteReader();
                 bool removeMissingRecordings = SettingsHelper.GetInstance().GetSetting("/Settings/Recording/AutoRemoveMissingRecordings", true);
                 bool checkRenamedRecordings = SettingsHelper.GetInstance().GetSetting("/Settings/Recording/CheckForRenamedRecordings", true);
                 bool noRemoveWhenTreeMissing = SettingsHelper.GetInstance().GetSetting("/Settings/Recording/NoRemoveWhenTreeMissing", false);
@@ -716,8 +716,8 @@ namespace NUtility
 
 
         /// <summary>
-        /// Deletes by oid and closes the connection rather than freeing it. Database errors are
-        /// swallowed. The EPG step still runs after a failed delete.
+        /// Deletes by oid and closes the connection rather than freeing it. A database error is
+        /// logged, and the recording is then not marked recently deleted.
         /// </summary>
         public void Delete()
         {
@@ -729,9 +729,11 @@ namespace NUtility
                 helper.CreateCommand(connection, "delete from SCHEDULED_RECORDING where oid=" + oid.ToString()).ExecuteNonQuery();
                 connection.Close();
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                Logger.Error("Unexpected error deleting scheduled recording: " + exception.ToString());
                 connection.Close();
+                return;
             }
 
             if ( (CachedEventDetails != null) && (CachedEventDetails != "") )
@@ -1041,7 +1043,7 @@ namespace NUtility
 
                 if (SettingsHelper.GetInstance().GetSetting("/Settings/Recording/StoreSeparateMetadataXml", false))
                 {
-                    StreamWriter file = File.CreateText(Filename.Replace(Path.GetExtension(Filename), ".xml"));
+                    using StreamWriter file = File.CreateText(Filename.Replace(Path.GetExtension(Filename), ".xml"));
                     file.WriteLine(metadataXml);
                     file.Close();
                 }
@@ -1103,32 +1105,31 @@ namespace NUtility
                     metadataXml += "  <episode>" + evt.Episode.ToString() + "</episode>\r\n";
                 }
 
-                // Rating, star rating, audio, aspect and quality are written without escaping.
                 if ((evt.Rating != null) && (evt.Rating!=""))
                 {
-                    metadataXml += "  <rating>" + evt.Rating + "</rating>\r\n";
+                    metadataXml += "  <rating>" + SecurityElement.Escape(evt.Rating) + "</rating>\r\n";
                 }
 
                 if ((evt.StarRating != null) && (evt.StarRating!=""))
                 {
-                    metadataXml += "  <star_rating>" + evt.StarRating + "</star_rating>\r\n";
+                    metadataXml += "  <star_rating>" + SecurityElement.Escape(evt.StarRating) + "</star_rating>\r\n";
                 }
 
                  if (evt.Audio != "")
                 {
-                    metadataXml += "  <audio>" + evt.Audio + "</audio>\r\n";
+                    metadataXml += "  <audio>" + SecurityElement.Escape(evt.Audio) + "</audio>\r\n";
 
                 }
 
                 if (evt.Aspect != "")
                 {
-                    metadataXml += "  <aspect>" + evt.Aspect + "</aspect>\r\n";
+                    metadataXml += "  <aspect>" + SecurityElement.Escape(evt.Aspect) + "</aspect>\r\n";
 
                 }
 
                  if (evt.Quality != "")
                 {
-                    metadataXml += "  <quality>" + evt.Quality + "</quality>\r\n";
+                    metadataXml += "  <quality>" + SecurityElement.Escape(evt.Quality) + "</quality>\r\n";
 
                 }
                  

@@ -103,7 +103,7 @@ namespace NUtility
                 cmd.Parameters.Add(db.GetDatabaseParameter("@oid", DbType.Int32));
                 ((DbParameter)cmd.Parameters[0]).Value = oid;
                 ((DbParameter)cmd.Parameters[0]).DbType = DbType.Int32;
-                DbDataReader reader = cmd.ExecuteReader();
+                using DbDataReader reader = cmd.ExecuteReader();
                 if (reader.Read())
                 {
                     vod = new VOD();
@@ -157,7 +157,7 @@ namespace NUtility
                     ((DbParameter)cmd.Parameters[0]).Value = filter;
                     ((DbParameter)cmd.Parameters[0]).DbType = DbType.String;
                 }
-                DbDataReader reader = cmd.ExecuteReader();
+                using DbDataReader reader = cmd.ExecuteReader();
 
 				while (reader.Read()) {
 					VOD vod = new VOD();

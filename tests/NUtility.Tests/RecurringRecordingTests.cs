@@ -142,7 +142,11 @@ namespace NUtility.Tests
             DateTime now = TestSetup.UtcNowSeconds();
             ScheduledRecording future = ScheduledRecordingTests.Make("Future", RecordingStatus.STATUS_PENDING, now.AddDays(1), recurrence: rule.OID);
             ScheduledRecording past = ScheduledRecordingTests.Make("Past", RecordingStatus.STATUS_COMPLETED, now.AddDays(-1), recurrence: rule.OID, filename: "http://host/past.ts");
-            ScheduledRecording.Save(new List<ScheduledRecording> { future, past });
+            // Of the manual recordings, only the one whose quality holds the rule's oid goes with it.
+            ScheduledRecording manual = ScheduledRecordingTests.Make("Manual", RecordingStatus.STATUS_PENDING, now.AddDays(1));
+            ScheduledRecording linked = ScheduledRecordingTests.Make("Linked", RecordingStatus.STATUS_PENDING, now.AddDays(1));
+            linked.Quality = (RecordingQuality)rule.OID;
+            ScheduledRecording.Save(new List<ScheduledRecording> { future, past, manual, linked });
             RecentlyDeleted.AddRecentlyDeleted("UID-Future", 0, 2, now);
             RecentlyDeleted.AddRecentlyDeleted("pending", rule.OID, 0, now);
             RecentlyDeleted.AddRecentlyDeleted("kept", rule.OID, 2, now);
@@ -150,6 +154,7 @@ namespace NUtility.Tests
             rule.Delete();
             Assert.Null(RecurringRecording.LoadByOID(rule.OID));
             Assert.Equal(new[] { "Past" }, ScheduledRecording.LoadAllForRecurrenceOID(rule.OID).Select(r => r.Name));
+            Assert.Equal(new[] { "Manual" }, ScheduledRecording.LoadAllForRecurrenceOID(0).Select(r => r.Name));
             Assert.Equal(new[] { "kept" }, RecentlyDeleted.GetRecentlyDeleted());
         }
     }
