@@ -53,17 +53,17 @@ namespace NUtility
     /// </summary>
     public string ReadableType()
     {
-      string str = "";
+      string type = "";
       try
       {
         System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
         xmlDocument.LoadXml(this.tuning);
-        str = xmlDocument.SelectSingleNode("/tuning/type").InnerText;
+        type = xmlDocument.SelectSingleNode("/tuning/type").InnerText;
       }
       catch (System.Exception)
       {
       }
-      return str;
+      return type;
     }
 
     /// <summary>
@@ -73,7 +73,7 @@ namespace NUtility
     /// </summary>
     public string ReadableSummary(bool includeServiceType = false)
     {
-      string str = "";
+      string summary = "";
       try
       {
         System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
@@ -84,24 +84,24 @@ namespace NUtility
         {
           if (xmlDocument.SelectSingleNode("/tuning/locator/conf") != null)
           {
-            str = xmlDocument.SelectSingleNode("/tuning/locator/conf").InnerText;
-            str = str + " SID:" + SID.ToString();
+            summary = xmlDocument.SelectSingleNode("/tuning/locator/conf").InnerText;
+            summary = summary + " SID:" + SID.ToString();
           }
         }
         if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "DVB-T")
         {
-          string innerText = xmlDocument.SelectSingleNode("/tuning/locator/frequency").InnerText;
-          str = "Freq:" + innerText + " SID:" + SID.ToString();
+          string frequency = xmlDocument.SelectSingleNode("/tuning/locator/frequency").InnerText;
+          summary = "Freq:" + frequency + " SID:" + SID.ToString();
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "HDHR")
         {
-          str = "Source /v" + xmlDocument.SelectSingleNode("/tuning/locator/sid").InnerText + " [" + xmlDocument.SelectSingleNode("/tuning/locator/name").InnerText + "]";
+          summary = "Source /v" + xmlDocument.SelectSingleNode("/tuning/locator/sid").InnerText + " [" + xmlDocument.SelectSingleNode("/tuning/locator/name").InnerText + "]";
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "DVB-C")
         {
-          string innerText = xmlDocument.SelectSingleNode("/tuning/locator/frequency").InnerText;
-          string str2 = xmlDocument.SelectSingleNode("/tuning/locator/symbol_rate").InnerText;
-          str = "Freq:" + innerText + "/" + str2 + " SID:" + SID.ToString();
+          string frequency = xmlDocument.SelectSingleNode("/tuning/locator/frequency").InnerText;
+          string symbolRate = xmlDocument.SelectSingleNode("/tuning/locator/symbol_rate").InnerText;
+          summary = "Freq:" + frequency + "/" + symbolRate + " SID:" + SID.ToString();
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "SATIP")
         {
@@ -109,132 +109,132 @@ namespace NUtility
           // changes.
           foreach (System.Xml.XmlNode childNode in xmlDocument.SelectSingleNode("/tuning/locator").ChildNodes)
           {
-            if (str.Length > 0)
-              str += ", ";
-            str = str + childNode.Name + ":" + childNode.InnerText;
+            if (summary.Length > 0)
+              summary += ", ";
+            summary = summary + childNode.Name + ":" + childNode.InnerText;
           }
-          str = str + ", SID:" + SID.ToString();
+          summary = summary + ", SID:" + SID.ToString();
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "DVB-S")
         {
           // Only frequency is required for DVB-S. Polarity, symbol rate and bandwidth are appended
           // in that order when present, for example "Freq:11778/V/27500".
-          string innerText = xmlDocument.SelectSingleNode("/tuning/locator/frequency").InnerText;
-          str = "Freq:" + innerText;
+          string frequency = xmlDocument.SelectSingleNode("/tuning/locator/frequency").InnerText;
+          summary = "Freq:" + frequency;
           if (xmlDocument.SelectSingleNode("/tuning/locator/polarity") != null)
           {
-            string innerText2 = xmlDocument.SelectSingleNode("/tuning/locator/polarity").InnerText;
-            str = str + "/" + innerText2;
+            string polarity = xmlDocument.SelectSingleNode("/tuning/locator/polarity").InnerText;
+            summary = summary + "/" + polarity;
           }
           if (xmlDocument.SelectSingleNode("/tuning/locator/symbol_rate") != null)
           {
-            string innerText2 = xmlDocument.SelectSingleNode("/tuning/locator/symbol_rate").InnerText;
-            str = str + "/" + innerText2;
+            string symbolRate = xmlDocument.SelectSingleNode("/tuning/locator/symbol_rate").InnerText;
+            summary = summary + "/" + symbolRate;
           }
           if (xmlDocument.SelectSingleNode("/tuning/locator/bandwidth") != null)
           {
-            string innerText2 = xmlDocument.SelectSingleNode("/tuning/locator/bandwidth").InnerText;
-            str = str + "/" + innerText2;
+            string bandwidth = xmlDocument.SelectSingleNode("/tuning/locator/bandwidth").InnerText;
+            summary = summary + "/" + bandwidth;
           }
-          str = str + " SID:" + SID.ToString();
+          summary = summary + " SID:" + SID.ToString();
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "ATSC")
         {
-          string innerText = xmlDocument.SelectSingleNode("/tuning/locator/physical_channel").InnerText;
-          str = "Freq:" + innerText + " SID:" + SID.ToString();
+          string physicalChannel = xmlDocument.SelectSingleNode("/tuning/locator/physical_channel").InnerText;
+          summary = "Freq:" + physicalChannel + " SID:" + SID.ToString();
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "QAM")
         {
-          string innerText = xmlDocument.SelectSingleNode("/tuning/locator/physical_channel").InnerText;
-          str = "Freq:" + innerText + " SID:" + SID.ToString();
+          string physicalChannel = xmlDocument.SelectSingleNode("/tuning/locator/physical_channel").InnerText;
+          summary = "Freq:" + physicalChannel + " SID:" + SID.ToString();
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "HDPVR")
         {
-          str = GetHDPVRExtras();
+          summary = GetHDPVRExtras();
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "EXTRA")
         {
-          str = "External Source";
+          summary = "External Source";
           // Checks the whole document text, so a {channel} placeholder anywhere in the XML adds
           // the channel number.
           if (xmlDocument.InnerXml.Contains("{channel}"))
-            str = str + " (ch " + channelNumber.ToString() + ")";
+            summary = summary + " (ch " + channelNumber.ToString() + ")";
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "Analog")
         {
-          string innerText3 = xmlDocument.SelectSingleNode("/tuning/locator/channel").InnerText;
-          string innerText4 = xmlDocument.SelectSingleNode("/tuning/locator/source").InnerText;
-          if (innerText4 == "Fixed-Channel")
-            str = innerText4 + ":" + xmlDocument.SelectSingleNode("/tuning/locator/fixed").InnerText;
+          string channel = xmlDocument.SelectSingleNode("/tuning/locator/channel").InnerText;
+          string source = xmlDocument.SelectSingleNode("/tuning/locator/source").InnerText;
+          if (source == "Fixed-Channel")
+            summary = source + ":" + xmlDocument.SelectSingleNode("/tuning/locator/fixed").InnerText;
           else
-            str = innerText4 + ":" + innerText3;
+            summary = source + ":" + channel;
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "Extend")
         {
-          string innerText5 = xmlDocument.SelectSingleNode("/tuning/locator/url").InnerText;
-          string innerText3 = xmlDocument.SelectSingleNode("/tuning/locator/channel_id").InnerText;
-          str = innerText5 + " Channel:" + innerText3;
+          string url = xmlDocument.SelectSingleNode("/tuning/locator/url").InnerText;
+          string channelId = xmlDocument.SelectSingleNode("/tuning/locator/channel_id").InnerText;
+          summary = url + " Channel:" + channelId;
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "FM")
         {
           // Frequency is stored in Hz, so 98500000 shows as "Freq:98.50MHz". The number formatting
           // follows the current culture.
-          double num = (double) int.Parse(xmlDocument.SelectSingleNode("/tuning/locator/frequency").InnerText) / 1000000.0;
-          str = "Freq:" + num.ToString("N2") + "MHz";
+          double megahertz = int.Parse(xmlDocument.SelectSingleNode("/tuning/locator/frequency").InnerText) / 1000000.0;
+          summary = "Freq:" + megahertz.ToString("N2") + "MHz";
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText == "IPTV")
         {
           if (xmlDocument.SelectSingleNode("/tuning/locator/source") != null)
           {
-            str = xmlDocument.SelectSingleNode("/tuning/locator/source").InnerText;
+            summary = xmlDocument.SelectSingleNode("/tuning/locator/source").InnerText;
           }
           else
           {
-            string innerText5 = xmlDocument.SelectSingleNode("/tuning/locator/address").InnerText;
-            string innerText4 = xmlDocument.SelectSingleNode("/tuning/locator/port").InnerText;
-            str = "udp://" + innerText5 + ":" + innerText4;
+            string address = xmlDocument.SelectSingleNode("/tuning/locator/address").InnerText;
+            string port = xmlDocument.SelectSingleNode("/tuning/locator/port").InnerText;
+            summary = "udp://" + address + ":" + port;
           }
         }
         else if (xmlDocument.SelectSingleNode("/tuning/type").InnerText.StartsWith("SAT>IP") && xmlDocument.SelectSingleNode("/tuning/url") != null)
         {
-          string innerText5 = xmlDocument.SelectSingleNode("/tuning/url").InnerText;
+          string url = xmlDocument.SelectSingleNode("/tuning/url").InnerText;
           // Keeps everything after the first "&freq" and its leading '&', with the remaining '&'
           // separators turned into spaces. If "&freq" is absent, IndexOf returns -1 and the whole
           // URL is used.
-          str = innerText5.Substring(innerText5.IndexOf("&freq") + 1).Replace("&", " ");
+          summary = url.Substring(url.IndexOf("&freq") + 1).Replace("&", " ");
         }
         // Encrypted can trigger ExtractTuningCache, which throws on malformed XML. The catch below
         // then drops this suffix and the service type suffix.
         if (Encrypted)
-          str += " (Encrypted)";
+          summary += " (Encrypted)";
         if (includeServiceType)
         {
-          string str2 = "";
+          string codec = "";
           // Maps known service type codes to a codec label. Unknown codes still add a trailing
           // space with no label.
           if (serviceType == 25 || serviceType == 22)
           {
-            str2 = "(H.264)";
+            codec = "(H.264)";
           }
           else if (serviceType == 31 || serviceType == 36)
           {
-            str2 = "(HEVC)";
+            codec = "(HEVC)";
           }
           else if (serviceType == 10)
           {
-            str2 = "(Digital Radio AAC)";
+            codec = "(Digital Radio AAC)";
           }
-          else if (serviceType == 1)
+          else if (serviceType == SERVICE_TYPE_MPEG2)
           {
-            str2 = "(MPEG-2)";
+            codec = "(MPEG-2)";
           }
-          str += " " + str2;
+          summary += " " + codec;
         }
       }
       catch (System.Exception)
       {
       }
-      return str;
+      return summary;
     }
 
     /// <summary>
@@ -243,58 +243,57 @@ namespace NUtility
     /// </summary>
     private string GetHDPVRExtras()
     {
-      ChannelMapping channelMapping = this;
-      string str = "";
+      string extras = "";
       System.Xml.XmlDocument xmlDocument = new System.Xml.XmlDocument();
-      xmlDocument.LoadXml(channelMapping.tuning);
+      xmlDocument.LoadXml(this.tuning);
       if (xmlDocument.SelectSingleNode("/tuning/locator/input") == null)
         return "";
-      string innerText = xmlDocument.SelectSingleNode("/tuning/locator/input").InnerText;
-      if (innerText == "0")
-        str += " (Component";
-      else if (innerText == "1")
-        str += " (SVideo";
-      else if (innerText == "2")
-        str += " (Composite";
-      else if (innerText == "3")
-        str += " (HDMI";
-      System.Xml.XmlNode selectSingleNode1 = xmlDocument.SelectSingleNode("/tuning/locator/audio_input");
-      if (selectSingleNode1 != null)
+      string input = xmlDocument.SelectSingleNode("/tuning/locator/input").InnerText;
+      if (input == "0")
+        extras += " (Component";
+      else if (input == "1")
+        extras += " (SVideo";
+      else if (input == "2")
+        extras += " (Composite";
+      else if (input == "3")
+        extras += " (HDMI";
+      System.Xml.XmlNode audioInput = xmlDocument.SelectSingleNode("/tuning/locator/audio_input");
+      if (audioInput != null)
       {
-        if (selectSingleNode1.InnerText == "0")
-          str += ", RCA";
-        else if (selectSingleNode1.InnerText == "1")
-          str += ", Rear-RCA";
-        else if (selectSingleNode1.InnerText == "2" || selectSingleNode1.InnerText.Contains("SPDIF"))
-          str += ", SPDIF";
-        else if (selectSingleNode1.InnerText == "3" || selectSingleNode1.InnerText.Contains("HDMI"))
-          str += ", HDMI";
+        if (audioInput.InnerText == "0")
+          extras += ", RCA";
+        else if (audioInput.InnerText == "1")
+          extras += ", Rear-RCA";
+        else if (audioInput.InnerText == "2" || audioInput.InnerText.Contains("SPDIF"))
+          extras += ", SPDIF";
+        else if (audioInput.InnerText == "3" || audioInput.InnerText.Contains("HDMI"))
+          extras += ", HDMI";
       }
       // The closing bracket is appended even when the input code is unknown and no "(" was opened.
-      str += ")";
-      System.Xml.XmlNode selectSingleNode2 = xmlDocument.SelectSingleNode("/tuning/locator/blaster_executable");
-      if (selectSingleNode2 != null && selectSingleNode2.InnerText.Length > 0)
+      extras += ")";
+      System.Xml.XmlNode blasterExecutable = xmlDocument.SelectSingleNode("/tuning/locator/blaster_executable");
+      if (blasterExecutable != null && blasterExecutable.InnerText.Length > 0)
       {
-        str = str + "  (" + System.IO.Path.GetFileName(selectSingleNode2.InnerText);
-        System.Xml.XmlNode selectSingleNode3 = xmlDocument.SelectSingleNode("/tuning/locator/blaster_args");
-        if (selectSingleNode3 != null)
+        extras = extras + "  (" + System.IO.Path.GetFileName(blasterExecutable.InnerText);
+        System.Xml.XmlNode blasterArgs = xmlDocument.SelectSingleNode("/tuning/locator/blaster_args");
+        if (blasterArgs != null)
         {
           // When blaster_args is present, a channel element is also required; otherwise this
           // throws, and ReadableSummary's catch gives an empty summary.
-          string innerText1 = xmlDocument.SelectSingleNode("/tuning/locator/channel").InnerText;
-          if (selectSingleNode3.InnerText == "")
+          string channel = xmlDocument.SelectSingleNode("/tuning/locator/channel").InnerText;
+          if (blasterArgs.InnerText == "")
           {
-            str = str + " " + innerText1;
+            extras = extras + " " + channel;
           }
           else
           {
-            str = str + "  " + selectSingleNode3.InnerText;
-            str = str.Replace("{channel}", innerText1);
+            extras = extras + "  " + blasterArgs.InnerText;
+            extras = extras.Replace("{channel}", channel);
           }
         }
-        str += ")";
+        extras += ")";
       }
-      return str;
+      return extras;
     }
 
     /// <summary>
