@@ -835,10 +835,10 @@ namespace NUtility
         // @start_time.
         cmd.Parameters.Add(db.GetDatabaseParameter("@end_time", DbType.DateTime));
         cmd.Parameters.Add(db.GetDatabaseParameter("@start_time", DbType.DateTime));
-        ((IDataParameter)cmd.Parameters[0]).Value = endTime;
-        ((IDataParameter)cmd.Parameters[0]).DbType = DbType.DateTime;
-        ((IDataParameter)cmd.Parameters[1]).Value = startTime;
-        ((IDataParameter)cmd.Parameters[1]).DbType = DbType.DateTime;
+        cmd.Parameters[0].Value = endTime;
+        cmd.Parameters[0].DbType = DbType.DateTime;
+        cmd.Parameters[1].Value = startTime;
+        cmd.Parameters[1].DbType = DbType.DateTime;
         epgEvents = GetListingsFromReader(cmd.ExecuteReader());
         cmd.Dispose();
       }
@@ -882,10 +882,10 @@ namespace NUtility
         cmd.CommandText = sEvent;
         cmd.Parameters.Add(db.GetDatabaseParameter("@end_time", DbType.DateTime));
         cmd.Parameters.Add(db.GetDatabaseParameter("@start_time", DbType.DateTime));
-        ((IDataParameter)cmd.Parameters[0]).Value = endTime;
-        ((IDataParameter)cmd.Parameters[0]).DbType = DbType.DateTime;
-        ((IDataParameter)cmd.Parameters[1]).Value = startTime;
-        ((IDataParameter)cmd.Parameters[1]).DbType = DbType.DateTime;
+        cmd.Parameters[0].Value = endTime;
+        cmd.Parameters[0].DbType = DbType.DateTime;
+        cmd.Parameters[1].Value = startTime;
+        cmd.Parameters[1].DbType = DbType.DateTime;
 
         Channel currentChannel = null;
         foreach (EPGEvent ev in GetListingsFromReader(cmd.ExecuteReader()))
@@ -933,12 +933,12 @@ namespace NUtility
         cmd.Parameters.Add(db.GetDatabaseParameter("@title", DbType.String));
         cmd.Parameters.Add(db.GetDatabaseParameter("@window_start_time", DbType.DateTime));
         cmd.Parameters.Add(db.GetDatabaseParameter("@window_end_time", DbType.DateTime));
-        ((IDataParameter)cmd.Parameters[0]).Value = title;
-        ((IDataParameter)cmd.Parameters[0]).DbType = DbType.String;
-        ((IDataParameter)cmd.Parameters[1]).Value = windowStartTime;
-        ((IDataParameter)cmd.Parameters[1]).DbType = DbType.DateTime;
-        ((IDataParameter)cmd.Parameters[2]).Value = windowEndTime;
-        ((IDataParameter)cmd.Parameters[2]).DbType = DbType.DateTime;
+        cmd.Parameters[0].Value = title;
+        cmd.Parameters[0].DbType = DbType.String;
+        cmd.Parameters[1].Value = windowStartTime;
+        cmd.Parameters[1].DbType = DbType.DateTime;
+        cmd.Parameters[2].Value = windowEndTime;
+        cmd.Parameters[2].DbType = DbType.DateTime;
         using DbDataReader reader = cmd.ExecuteReader();
         // Only the first matching row is used; any further rows are ignored.
         if (reader.Read())
@@ -989,10 +989,10 @@ namespace NUtility
                               DateTime.Now.Minute,
                               DateTime.Now.Second);
 
-        ((IDataParameter)cmd.Parameters[0]).Value = title;
-        ((IDataParameter)cmd.Parameters[0]).DbType = DbType.String;
-        ((IDataParameter)cmd.Parameters[1]).Value = now.ToUniversalTime();
-        ((IDataParameter)cmd.Parameters[1]).DbType = DbType.DateTime;
+        cmd.Parameters[0].Value = title;
+        cmd.Parameters[0].DbType = DbType.String;
+        cmd.Parameters[1].Value = now.ToUniversalTime();
+        cmd.Parameters[1].DbType = DbType.DateTime;
         epgEvents = GetListingsFromReader(cmd.ExecuteReader());
         cmd.Dispose();
       }
@@ -1031,10 +1031,10 @@ namespace NUtility
                               DateTime.Now.Minute,
                               DateTime.Now.Second);
 
-        ((IDataParameter)cmd.Parameters[0]).Value = title;
-        ((IDataParameter)cmd.Parameters[0]).DbType = DbType.String;
-        ((IDataParameter)cmd.Parameters[1]).Value = now.ToUniversalTime();
-        ((IDataParameter)cmd.Parameters[1]).DbType = DbType.DateTime;
+        cmd.Parameters[0].Value = title;
+        cmd.Parameters[0].DbType = DbType.String;
+        cmd.Parameters[1].Value = now.ToUniversalTime();
+        cmd.Parameters[1].DbType = DbType.DateTime;
         epgEvents = GetListingsFromReader(cmd.ExecuteReader());
         cmd.Dispose();
       }
@@ -1077,10 +1077,10 @@ namespace NUtility
         // upcoming ones; includeOld lets every older showing count too.
         now = includeOld ? DateTime.MinValue : now.AddDays(-10.0);
 
-        ((IDataParameter)cmd.Parameters[0]).Value = title;
-        ((IDataParameter)cmd.Parameters[0]).DbType = DbType.String;
-        ((IDataParameter)cmd.Parameters[1]).Value = now.ToUniversalTime();
-        ((IDataParameter)cmd.Parameters[1]).DbType = DbType.DateTime;
+        cmd.Parameters[0].Value = title;
+        cmd.Parameters[0].DbType = DbType.String;
+        cmd.Parameters[1].Value = now.ToUniversalTime();
+        cmd.Parameters[1].DbType = DbType.DateTime;
         using DbDataReader reader = cmd.ExecuteReader();
         // Because of the ordering by start_time, the first row is the earliest matching event.
         if (reader.Read())
@@ -1116,8 +1116,8 @@ namespace NUtility
         string sEvent = "select * from EPG_EVENT where unique_id=@unique_id";
         cmd.CommandText = sEvent;
         cmd.Parameters.Add(db.GetDatabaseParameter("@unique_id", DbType.String));
-        ((IDataParameter)cmd.Parameters[0]).Value = id;
-        ((IDataParameter)cmd.Parameters[0]).DbType = DbType.String;
+        cmd.Parameters[0].Value = id;
+        cmd.Parameters[0].DbType = DbType.String;
         using DbDataReader reader = cmd.ExecuteReader();
         if (reader.Read())
         {

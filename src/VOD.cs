@@ -101,8 +101,8 @@ namespace NUtility
             {
                 DbCommand cmd = db.CreateCommand(conn, "select * from VOD where oid = @oid");
                 cmd.Parameters.Add(db.GetDatabaseParameter("@oid", DbType.Int32));
-                ((DbParameter)cmd.Parameters[0]).Value = oid;
-                ((DbParameter)cmd.Parameters[0]).DbType = DbType.Int32;
+                cmd.Parameters[0].Value = oid;
+                cmd.Parameters[0].DbType = DbType.Int32;
                 using DbDataReader reader = cmd.ExecuteReader();
                 if (reader.Read())
                 {
@@ -154,8 +154,8 @@ namespace NUtility
                 {
                     cmd = db.CreateCommand(conn, "select * from VOD where group_name = @group_name");
                     cmd.Parameters.Add(db.GetDatabaseParameter("@group_name", DbType.String));
-                    ((DbParameter)cmd.Parameters[0]).Value = filter;
-                    ((DbParameter)cmd.Parameters[0]).DbType = DbType.String;
+                    cmd.Parameters[0].Value = filter;
+                    cmd.Parameters[0].DbType = DbType.String;
                 }
                 using DbDataReader reader = cmd.ExecuteReader();
 
@@ -201,8 +201,8 @@ namespace NUtility
                 DbTransaction transaction = conn.BeginTransaction();
                 DbCommand cmd = db.CreateCommand(conn, "delete from VOD where source = @source");
                 cmd.Parameters.Add(db.GetDatabaseParameter("@source", DbType.String));
-                ((DbParameter)cmd.Parameters[0]).Value = source;
-                ((DbParameter)cmd.Parameters[0]).DbType = DbType.String;
+                cmd.Parameters[0].Value = source;
+                cmd.Parameters[0].DbType = DbType.String;
                 cmd.Transaction = transaction;
                 cmd.ExecuteNonQuery();
                 // The oid column is left out, so the database assigns new ids and ids seen before
@@ -227,22 +227,22 @@ namespace NUtility
                     {
                         vod.artworkUrl = "";
                     }
-                    ((DbParameter)cmd.Parameters[0]).Value = source;
-                    ((DbParameter)cmd.Parameters[0]).DbType = DbType.String;
-                    ((DbParameter)cmd.Parameters[1]).Value = vod.name.Trim();
-                    ((DbParameter)cmd.Parameters[1]).DbType = DbType.String;
-                    ((DbParameter)cmd.Parameters[2]).Value = vod.artworkUrl;
-                    ((DbParameter)cmd.Parameters[2]).DbType = DbType.String;
-                    ((DbParameter)cmd.Parameters[3]).Value = vod.groupName;
-                    ((DbParameter)cmd.Parameters[3]).DbType = DbType.String;
-                    ((DbParameter)cmd.Parameters[4]).Value = vod.url;
-                    ((DbParameter)cmd.Parameters[4]).DbType = DbType.String;
-                    ((DbParameter)cmd.Parameters[5]).Value = vod.description;
-                    ((DbParameter)cmd.Parameters[5]).DbType = DbType.String;
-                    ((DbParameter)cmd.Parameters[6]).Value = vod.command;
-                    ((DbParameter)cmd.Parameters[6]).DbType = DbType.String;
-                    ((DbParameter)cmd.Parameters[7]).Value = vod.args;
-                    ((DbParameter)cmd.Parameters[7]).DbType = DbType.String;
+                    cmd.Parameters[0].Value = source;
+                    cmd.Parameters[0].DbType = DbType.String;
+                    cmd.Parameters[1].Value = vod.name.Trim();
+                    cmd.Parameters[1].DbType = DbType.String;
+                    cmd.Parameters[2].Value = vod.artworkUrl;
+                    cmd.Parameters[2].DbType = DbType.String;
+                    cmd.Parameters[3].Value = vod.groupName;
+                    cmd.Parameters[3].DbType = DbType.String;
+                    cmd.Parameters[4].Value = vod.url;
+                    cmd.Parameters[4].DbType = DbType.String;
+                    cmd.Parameters[5].Value = vod.description;
+                    cmd.Parameters[5].DbType = DbType.String;
+                    cmd.Parameters[6].Value = vod.command;
+                    cmd.Parameters[6].DbType = DbType.String;
+                    cmd.Parameters[7].Value = vod.args;
+                    cmd.Parameters[7].DbType = DbType.String;
                     
                     cmd.ExecuteNonQuery();
 
