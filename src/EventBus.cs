@@ -71,9 +71,9 @@ namespace NUtility
         {
             // Iterates over a snapshot so that a listener adding or removing listeners while being
             // notified does not break the loop.
-            List<IEventNotification> uiClientListenersCopy = new List<IEventNotification>();
-            uiClientListenersCopy.AddRange(listeners);
-            foreach (IEventNotification n in uiClientListenersCopy)
+            List<IEventNotification> listenersCopy = new List<IEventNotification>();
+            listenersCopy.AddRange(listeners);
+            foreach (IEventNotification n in listenersCopy)
             {
                 // One listener throwing is logged and skipped, and the rest are still notified.
                 try

@@ -19,7 +19,7 @@ namespace NUtility
 		static bool forceFlush = false;
 		static int logLength = 0;
 		const int maxLogLength = 1000 * 1000 * 4;
-		static int loggingLevel = 1;
+		static int loggingLevel = LEVEL_DEBUG;
 		/// <summary>
 		/// Every static method locks on this one object.
 		/// </summary>

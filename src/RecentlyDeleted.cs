@@ -1,4 +1,3 @@
-using NUtility;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -27,10 +27,10 @@ namespace NUtility
         private int recurrenceOID;
         private string cachedEventDetails;
         private string channelName;
-        private bool red = new bool();
-        private bool green = new bool();
-        private bool yellow = new bool();
-        private bool blue = new bool();
+        private bool red;
+        private bool green;
+        private bool yellow;
+        private bool blue;
         private long size = 0;
 
         public int OID
@@ -340,7 +340,6 @@ namespace NUtility
 
             try
             {
-                Channel c = new Channel();
                 string sql = "select * from SCHEDULED_RECORDING" + clause;
 
                 sql += "  order by start_time";

@@ -8,7 +8,6 @@ using System.Xml;
 using System.Xml.Serialization;
 using System.Diagnostics;
 using System.Data.Common;
-using NUtility;
 
 namespace NUtility
 {
@@ -428,7 +427,7 @@ namespace NUtility
         /// </summary>
         public string GetSkinDirectory()
         {
-            String ret = skinDirectory; ;
+            String ret = skinDirectory;
             try
             {
                 string defaultSkin = GetSetting("/Settings/Skin", "Default");
