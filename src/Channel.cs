@@ -953,11 +953,11 @@ namespace NUtility
         /// </summary>
         public static void LoadGroups(List<Channel> channels)
         {
-            Dictionary<int, Channel> mapping = new Dictionary<int, Channel>();
+            Dictionary<int, Channel> channelLookup = new Dictionary<int, Channel>();
             foreach (Channel channel in channels)
             {
                 channel.groups = new List<string>();
-                mapping[channel.OID] = channel;
+                channelLookup[channel.OID] = channel;
             }
             Dictionary<int, string> groupLookup = new Dictionary<int, string>();
             DatabaseHelper dbHelper = DatabaseHelper.GetInstance();
@@ -977,9 +977,9 @@ namespace NUtility
                 while (reader.Read())
                 {
                     int channelOID = reader.GetInt32(reader.GetOrdinal("channel_oid"));
-                    if(mapping.ContainsKey(channelOID))
+                    if(channelLookup.ContainsKey(channelOID))
                     {
-                        Channel channel = mapping[channelOID];
+                        Channel channel = channelLookup[channelOID];
                         int groupOID = reader.GetInt32(reader.GetOrdinal("group_oid"));
                         if(groupLookup.ContainsKey(groupOID))
                         {

@@ -314,9 +314,9 @@ namespace NUtility
         /// </summary>
         static public List<ScheduledRecording> LoadWhatsNew()
         {
-            int jumpStart = NUtility.SettingsHelper.GetInstance().GetSetting("/Settings/Recording/WhatsNewDays", 7);
+            int whatsNewDays = NUtility.SettingsHelper.GetInstance().GetSetting("/Settings/Recording/WhatsNewDays", 7);
             return Load(" where (status = 2 or status = 3)" +
-                             " and start_time > datetime( julianday(date('now')) + " + Convert.ToString(0 - jumpStart) + ") ",
+                             " and start_time > datetime( julianday(date('now')) + " + Convert.ToString(0 - whatsNewDays) + ") ",
                              true);
         }
 
